@@ -12,6 +12,7 @@ using Discord.Commands;
 using Discord.Net.Providers.WS4Net;
 using Microsoft.Extensions.DependencyInjection;
 using Discord.Rest;
+using Discord.Net.Rest;
 using System.Diagnostics;
 
 namespace VelviNor
@@ -29,7 +30,7 @@ namespace VelviNor
 
         private Program()
         {
-            client = new DiscordSocketClient(new DiscordSocketConfig { LogLevel = LogSeverity.Info, WebSocketProvider = WS4NetProvider.Instance });
+            client = new DiscordSocketClient(new DiscordSocketConfig { LogLevel = LogSeverity.Info, WebSocketProvider = WS4NetProvider.Instance, GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent, RestClientProvider = url => DefaultRestClientProvider.Instance(Environment.GetEnvironmentVariable("DISCORD_API_URL") ?? url) });
         }
 
         private async Task AsyncMain()
@@ -38,11 +39,11 @@ namespace VelviNor
             client.Log += Logger;
             commands.Log += Logger;
             string tokenstart = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            string tokenpath = tokenstart + "\\conf\\token.txt";
+            string tokenpath = Path.Combine(tokenstart, "conf", "token.txt");
             string token = File.ReadAllText(tokenpath);
             await client.LoginAsync(TokenType.Bot, token);
             await client.StartAsync();
-            await commands.AddModulesAsync(Assembly.GetEntryAssembly());
+            await commands.AddModulesAsync(Assembly.GetEntryAssembly(), services);
             ConfigureServices();
             await Task.Delay(-1);
 
@@ -60,7 +61,7 @@ namespace VelviNor
             {
                  
                 this.messagestr = message.ToString().Remove(0, 7);
-                this.compiledmsg = StripPunctuation(messagestr);
+                this.compiledmsg = StripPunctuation(messagestr).ToLower();
                 
                 Console.WriteLine(message.Author + " Said " + messagestr);
                 if (File.Exists(compiledmsg.ToLower() + ".txt"))
