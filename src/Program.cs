@@ -60,7 +60,7 @@ namespace VelviNor
             if (message.Content.StartsWith("Elvovik ") | message.Content.StartsWith("elvovik "))
             {
                  
-                this.messagestr = message.ToString().Remove(0, 7);
+                this.messagestr = message.ToString().Remove(0, 8);
                 this.compiledmsg = StripPunctuation(messagestr).ToLower();
                 
                 Console.WriteLine(message.Author + " Said " + messagestr);
@@ -76,7 +76,7 @@ namespace VelviNor
                 }
 
             }
-            if (message.Content.StartsWith("%"))
+            if (message.Content.StartsWith("%") && compiledmsg != null)
             {
                 string definition = message.ToString().Remove(0, 1);
                 
